@@ -4,12 +4,9 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Xml;
-using Calibration;
-using ScpControl;
 using System.Collections.Specialized;
 using System.Xml.Serialization;
 using System.Text;
-using DatabaseEditor.Properties;
 using System.ComponentModel.Design;
 
 namespace DatabaseEditor

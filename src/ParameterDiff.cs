@@ -1,7 +1,3 @@
-using Compression;
-using DatabaseEditor.Properties;
-using ScpControl;
-
 namespace DatabaseEditor
 {
     /// <summary>
