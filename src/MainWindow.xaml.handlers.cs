@@ -15,8 +15,12 @@ namespace DatabaseEditor
         private void OnAutoGeneratingColumns(object sender, DataGridAutoGeneratingColumnEventArgs e)
         {
             // Hides properties marked [Browsable(false)] and the IsReadOnly property from the
-            // generated columns.
-            if(((PropertyDescriptor)e.PropertyDescriptor).IsBrowsable == false || e.PropertyName == "IsReadOnly")
+            // generated columns, but shows the virtual address while a mapping table is shown.
+            if (e.PropertyName == "VirtualAddress" && m_system_info?.MappingTableSelected == true)
+            {
+                e.Column.Header = "Virtual Address";
+            }
+            else if(((PropertyDescriptor)e.PropertyDescriptor).IsBrowsable == false || e.PropertyName == "IsReadOnly")
             {
                 e.Cancel = true;
             }
@@ -444,8 +448,14 @@ namespace DatabaseEditor
                 return;
             }
 
-            // In Basic mode only ActualValue of config parameters is editable on built-in
-            // parameters; custom parameters are editable in every column.
+            // In Basic mode only ActualValue of config parameters and the virtual address of a
+            // mapping are editable on built-in parameters; custom parameters are editable in
+            // every column.
+            if (e.Column.Header.ToString() == "Virtual Address")
+            {
+                return;
+            }
+
             if (item.Parent.IsSignalDatabase == false)
             {
                 if (e.Column.Header.ToString() == "ActualValue")
