@@ -1321,14 +1321,19 @@ namespace DatabaseEditor
         {
             foreach (Parameter param in parameters)
             {
-                // Custom-only and changed-from-default act as filters before any text match; an
-                // empty text matches every remaining parameter.
+                // Custom-only, changed-from-default and empty-comment act as filters before any
+                // text match; an empty text matches every remaining parameter.
                 if (m_searchOptions.IsCustomParameter && !param.IsCustom)
                 {
                     continue;
                 }
 
                 if(m_searchOptions.ChangedFromDefault && param.ActualValue == param.DefaultValue)
+                {
+                    continue;
+                }
+
+                if (m_searchOptions.EmptyComment && !string.IsNullOrWhiteSpace(param.Comment))
                 {
                     continue;
                 }
@@ -1369,12 +1374,6 @@ namespace DatabaseEditor
                 }
                 else
                 {
-                    // The empty-comment filter is checked only in the case-insensitive branch, so
-                    // it has no effect when Match case is set.
-                    if (m_searchOptions.EmptyComment && !string.IsNullOrWhiteSpace(param.Comment))
-                    {
-                        continue;
-                    }
                     // Case-insensitive matching upper-cases both sides, e.g. "speed" matches
                     // "MotorSpeed".
                     string match = m_searchOptions.Text == null ? string.Empty : m_searchOptions.Text.ToUpper();

@@ -18,7 +18,7 @@ namespace DatabaseEditor
         #region Member
         protected string m_mappedVariableName;
         protected string m_unit;
-        protected string m_comment;
+        protected string m_comment = string.Empty;
         protected string m_name;
         protected string m_strMin;
         protected string m_strMax;
