@@ -93,7 +93,7 @@ namespace DatabaseEditor
 
         private void CanConnect(object sender, CanExecuteRoutedEventArgs e)
         {
-            e.CanExecute = m_connectionInput.IsValidAddress(); ;
+            e.CanExecute = m_connectionInput != null && m_connectionInput.IsValidAddress(); ;
         }
         /// <summary>
         /// Disables the window while the device is queried and shows a progress window. The finally

@@ -166,7 +166,7 @@ namespace DatabaseEditor
 
         private void CanMakeActualDefault(object sender, CanExecuteRoutedEventArgs e)
         {
-            e.CanExecute = m_system_info.Mode == UserMode.Advanced && m_tree != null;
+            e.CanExecute = m_system_info.Mode == UserMode.Advanced && m_parameterDatabase != null && m_parameterDatabase.Count != 0;
         }
 
         #region OpenCommandExecute
@@ -435,7 +435,7 @@ namespace DatabaseEditor
 
         private void CanRemoveFromGroup(object sender, CanExecuteRoutedEventArgs e)
         {
-            e.CanExecute = m_system_info.Mode == UserMode.Advanced && m_tree.SelectedItem is ParameterGroup;
+            e.CanExecute = m_system_info.Mode == UserMode.Advanced && m_tree?.SelectedItem is ParameterGroup;
         }
 
         private void RemoveParametersFromGroup_Executed(object sender, ExecutedRoutedEventArgs e)
@@ -1031,7 +1031,7 @@ namespace DatabaseEditor
 
         private void CanResetSelectedToDefualt(object sender, CanExecuteRoutedEventArgs e)
         {
-            if(m_grid.SelectedItems.Count == 0)
+            if(m_grid == null || m_grid.SelectedItems.Count == 0)
             {
                 return;
             }
