@@ -40,7 +40,7 @@ namespace DatabaseEditor
 
             Dictionary<int, string> bitEntries = new Dictionary<int, string>();
 
-            var pattern = @"Bit\s+(\d+)\s*:\s*(.*)$";
+            var pattern = @"Bit\s+(\d+)\s*:[ \t]*(.*)$";
             // With CRLF endings the ".*" capture would keep the trailing '\r' in every name,
             // because multiline '$' matches only before '\n'.
             var s = comment.Replace("\r\n", "\n");
@@ -181,7 +181,7 @@ namespace DatabaseEditor
             var strPrefix = "0x";
             uint v = (uint)ToDouble();
             // More than 16 bits shows eight hex digits, otherwise four.
-            CurrentValue = strPrefix + v.ToString(m_nBits > 16 ? "X8" : "X4");
+            CurrentValue = FormatHexValue(strPrefix + v.ToString(m_nBits > 16 ? "X8" : "X4"));
         }
         #endregion
 

@@ -216,6 +216,7 @@ namespace DatabaseEditor
                     string db = rls.Database;
                     m_maintenanceService.DownloadDatabaseXml(dataDir, db, new FileInfo(tmpDstPath));
                     ParameterDatabase database = ParameterDatabase.LoadDatabase(tmpDstPath, true);
+                    File.Delete(tmpDstPath);
                     // The change file is applied only if the device reports it was downloaded. A
                     // false result keeps the unmodified database.
                     if (m_bImportChangeFile && m_maintenanceService.DownloadDatabaseChangesXml(dataDir, db, new FileInfo(tmpChangePath)))
@@ -341,9 +342,10 @@ namespace DatabaseEditor
             {
                 MessageBox.Show(exc.Message, "Failed to export database changes to the device");
             }
-            // Only MaintenanceServiceException is caught, so other exceptions skip this delete and
-            // leave the temp file behind.
-            File.Delete(tmpFile);
+            finally
+            {
+                File.Delete(tmpFile);
+            }
         }
     }
 }

@@ -562,8 +562,6 @@ namespace DatabaseEditor
                 return;
             }
 
-            // After this export, Save writes to the exported file path.
-            m_strCurrentFile = saveFileDlg.FileName;
             // Trailing NUL characters are removed before writing; the same trim is used by every
             // save and export path.
             File.WriteAllText(saveFileDlg.FileName, text.TrimEnd('\0'));
@@ -773,10 +771,20 @@ namespace DatabaseEditor
             msgWin.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             msgWin.MessageText = "Exporting database changes to the Drive";
             // The progress window is shown without a modal loop so the awaited export can run; it
-            // is closed only if ExportChanges completes without throwing.
+            // is closed whether or not ExportChanges throws.
             msgWin.Show();
-            await LoadDatabaseFromRelease.ExportChanges(m_parameterDatabase[0], m_info);
-            msgWin.Close();
+            try
+            {
+                await LoadDatabaseFromRelease.ExportChanges(m_parameterDatabase[0], m_info);
+            }
+            catch (Exception exc)
+            {
+                MessageBox.Show(exc.Message, "Failed to export database changes to the device");
+            }
+            finally
+            {
+                msgWin.Close();
+            }
         }
 
         private void CanReboot(object sender, CanExecuteRoutedEventArgs e)
@@ -798,14 +806,24 @@ namespace DatabaseEditor
                 return;
             }
 
-            ScpCommunicationLib.IMaintenanceService service = ScpCommunicationLib.MaintenanceServiceResolver.Connect(m_info.Host, m_info.HostPort);
             Cursor = Cursors.Wait;
-            // The reboot call blocks, so it runs on a pool thread to keep the UI responsive; the
-            // cursor is not restored if Reboot throws.
-            await Task.Run(() => {
-                service.Reboot();
-            });
-            Cursor = Cursors.Arrow;
+            // The reboot call blocks, so it runs on a pool thread to keep the UI responsive; a
+            // failure to connect or reboot is reported and the cursor is restored.
+            try
+            {
+                ScpCommunicationLib.IMaintenanceService service = ScpCommunicationLib.MaintenanceServiceResolver.Connect(m_info.Host, m_info.HostPort);
+                await Task.Run(() => {
+                    service.Reboot();
+                });
+            }
+            catch (Exception exc)
+            {
+                MessageBox.Show(exc.Message, "Failed to reboot the device");
+            }
+            finally
+            {
+                Cursor = Cursors.Arrow;
+            }
         }
 
         private void CanSearch(object sender, CanExecuteRoutedEventArgs e)
@@ -1012,7 +1030,6 @@ namespace DatabaseEditor
                 return;
             }
 
-            m_strCurrentFile = saveFileDlg.FileName;
             System.IO.File.WriteAllText(saveFileDlg.FileName, text.TrimEnd('\0'));
         }
 
@@ -1080,9 +1097,9 @@ namespace DatabaseEditor
 
             ParameterDatabase database = null;
             string release_name = null;
-            // Extension comparison is case-sensitive; any other extension leaves an empty database
+            // Extension comparison ignores case; any other extension leaves an empty database
             // collection but still sets the title and current file.
-            string extension = Path.GetExtension(path);
+            string extension = Path.GetExtension(path).ToLowerInvariant();
             if (extension == ".xml")
             {
                 database = DatabaseEditor.ParameterDatabase.LoadDatabase(path, true);

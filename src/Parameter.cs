@@ -80,8 +80,8 @@ namespace DatabaseEditor
             p.m_bCustom = XmlHelper.GetAttributeValueBool(node, "Custom");
             p.Unit = XmlHelper.GetAttribute(node, "Unit");
             // Unit is set before the values, so they are formatted as hex when needed. Max is
-            // assigned after Min but before the values, so its width applies to them. Min keeps
-            // the width that was current when it was parsed.
+            // assigned after Min but before the values, so its width applies to them; the Max
+            // setter also reformats Min to that width.
             p.Min = XmlHelper.GetAttribute(node, "Min");
             p.Max = XmlHelper.GetAttribute(node, "Max");
             p.ActualValue = XmlHelper.GetAttribute(node, "ActualValue");
@@ -433,6 +433,7 @@ namespace DatabaseEditor
                 m_strMax = ToValueString(m_max);
                 if (m_unit == "Hex")
                 {
+                    m_strMin = ToValueString(m_min);
                     m_strActualValue = ToValueString(m_actualValue);
                     m_strDefaultValue = ToValueString(m_defaultValue);
                     OnPropertyChanged(string.Empty);

@@ -81,7 +81,7 @@ namespace DatabaseEditor {
 
         public static ParameterDatabase LoadDatabaseFromRelease(string path, out string changeFile, out string release_name) {
             // Check for new .yfi file and use the new release loader
-            if (path.EndsWith(".yfi")) {
+            if (path.EndsWith(".yfi", StringComparison.OrdinalIgnoreCase)) {
                 // Packages ending in .yfi use a separate loader; every other path is treated as a
                 // plain zip archive.
                 return LoadDatabaseFromGen5Release(path, out changeFile, out release_name);

@@ -448,10 +448,10 @@ namespace DatabaseEditor
             // With no Pid at or above start, start is returned even if it is below every used Pid.
             if (pids.Count() == 0)
                 return start;
-            // Scans from the lowest Pid at or above start; Range's second argument is a count, so
-            // it is always long enough to contain a gap. Example: start 3 with Pids 4, 5, 6 gives
-            // 7, while start 3 is itself free. Virtual addresses are not considered.
-            return (ushort)Enumerable.Range(pids.First(), pids.First()+pids.Count()+1)
+            // Scans from start; Range's second argument is a count, so it is always long enough to
+            // contain a gap. Example: start 3 with Pids 4, 5, 6 gives 3, and start 4 gives 7.
+            // Virtual addresses are not considered.
+            return (ushort)Enumerable.Range(start, pids.First()+pids.Count()+1)
                                      .Except(pids)
                                      .First();
         }

@@ -415,12 +415,12 @@ namespace DatabaseEditor
                         addHeaderRow = false;
                     }
                     // Rows are packed until the next one would push the running height past the A4
-                    // page height. A row taller than a whole page never fits, and then this loop
-                    // adds nothing on every pass.
+                    // page height. A row taller than a whole page goes alone on its own page, after
+                    // the table's heading row group.
                     while (remaining < doc.PageHeight && i < dbAndRow.Rows.Count)
                     {
                         currentRowGroup = dbAndRow.Rows[i];
-                        if (remaining + currentRowGroup.Height > doc.PageHeight)
+                        if (remaining + currentRowGroup.Height > doc.PageHeight && curTable.RowGroups.Count > 1)
                         {
                             break;
                         }

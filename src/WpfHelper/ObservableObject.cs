@@ -29,7 +29,7 @@ namespace WpfHelper
             if(!EqualityComparer<T>.Default.Equals(field, value))
             {
                 field = value;
-                this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propName));
+                OnPropertyChanged(propName);
             }
         }
     }

@@ -190,6 +190,7 @@ namespace DatabaseEditor.Tests
 
             Assert.Equal(8, db.GetAvailablePid());
             Assert.Equal(3, db.GetFirstAvailablePidAfter2(1));
+            Assert.Equal(3, db.GetFirstAvailablePidAfter2(3));
             Assert.Equal(8, db.GetFirstAvailablePidAfter2(4));
             Assert.Equal(9, db.GetFirstAvailablePidAfter2(9));
 

@@ -1,3 +1,4 @@
+using System;
 using DatabaseEditor;
 using Xunit;
 using static DatabaseEditor.Tests.TestData;
@@ -31,9 +32,12 @@ namespace DatabaseEditor.Tests
         [Fact]
         public void MaxSetsTheHexDisplayWidth()
         {
-            Parameter p = Add(new ParameterDatabaseWrapper("Config", false), "Flags", 1, actual: "18");
+            var db = new ParameterDatabaseWrapper("Config", false);
+            Parameter p = Add(db, "Flags", 1, actual: "18");
             p.Unit = "Hex";
             Assert.Equal("0x12", p.ActualValue);
+            Parameter loaded = Parameter.FromXml(Xml("<Parameter Unit=\"Hex\" Min=\"0x0100\" Max=\"0xFFFF\"/>").DocumentElement, new WeakReference<ParameterDatabaseWrapper>(db), true);
+            Assert.Equal("0x0100", loaded.Min);
 
             p.Max = "0x1FF";
             Assert.Equal("0x0012", p.ActualValue);
