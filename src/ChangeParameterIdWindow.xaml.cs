@@ -40,12 +40,12 @@ namespace DatabaseEditor
         /// <summary>
         /// The check is unavailable for ID 0 or when no database is set.
         /// </summary>
-        private void CanOption1(object sender, CanExecuteRoutedEventArgs e)
+        private void CanCheckId(object sender, CanExecuteRoutedEventArgs e)
         {
             e.CanExecute = !(ParameterId == 0 || Database == null);
         }
 
-        private void Option1_Execute(object sender, ExecutedRoutedEventArgs e)
+        private void CheckId_Execute(object sender, ExecutedRoutedEventArgs e)
         {
             IsValid = false;
 
@@ -56,13 +56,13 @@ namespace DatabaseEditor
             IsValid = Database.IsPidAvailable(ParameterId);
         }
 
-        private void CanOption2(object sender, CanExecuteRoutedEventArgs e)
+        private void CanNextFreeId(object sender, CanExecuteRoutedEventArgs e)
         {
-            // 0xffff is the largest ushort, so no ID can follow it.
-            e.CanExecute = !(ParameterId == 0xffff || Database == null);
+            // No ID can follow the largest ushort.
+            e.CanExecute = !(ParameterId == ushort.MaxValue || Database == null);
         }
 
-        private void Option2_Execute(object sender, ExecutedRoutedEventArgs e)
+        private void NextFreeId_Execute(object sender, ExecutedRoutedEventArgs e)
         {
             var pid = Database.GetFirstAvailablePidAfter2(ParameterId);
 
