@@ -64,7 +64,7 @@ namespace DatabaseEditor
 
         private void NextFreeId_Execute(object sender, ExecutedRoutedEventArgs e)
         {
-            var pid = Database.GetFirstAvailablePidAfter2(ParameterId);
+            var pid = Database.GetFirstAvailablePidFrom(ParameterId);
 
             // Setting ParameterId clears IsValid, so IsValid must be set true afterwards, not
             // before.

@@ -497,7 +497,7 @@ namespace DatabaseEditor
 
                 // The parameter holds its wrapper only through a WeakReference, so it does not
                 // keep the database alive by itself.
-                param = new Parameter("", db.GetFirstAvailablePidAfter2(p.Pid), new WeakReference<ParameterDatabaseWrapper>(db));
+                param = new Parameter("", db.GetFirstAvailablePidFrom(p.Pid), new WeakReference<ParameterDatabaseWrapper>(db));
                 selected_index = db.Parameters.IndexOf(p);
             }
             else

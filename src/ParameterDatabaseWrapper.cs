@@ -440,7 +440,7 @@ namespace DatabaseEditor
             }
             return true;
         }
-        public ushort GetFirstAvailablePidAfter2(ushort start)
+        public ushort GetFirstAvailablePidFrom(ushort start)
         {
             var pids = m_parameters.Select(p => (int)p.Pid)
                                    .Where(pid => pid >= start)
@@ -511,11 +511,11 @@ namespace DatabaseEditor
                 return true;
             foreach (var item in table.Parameters)
             {
-                foreach (var item2 in VirtualMappingTables){
+                foreach (var existing in VirtualMappingTables){
                     // A virtual address already used by any existing table, including this table
                     // if it is already in the collection, rejects the whole table. Duplicates
                     // within the new table are not checked.
-                    if (item2.Parameters.Any(p2 => p2.VirtualAddress == item.VirtualAddress))
+                    if (existing.Parameters.Any(vp => vp.VirtualAddress == item.VirtualAddress))
                         return false;
                 }
             }

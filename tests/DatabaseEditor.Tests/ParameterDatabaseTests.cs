@@ -189,10 +189,10 @@ namespace DatabaseEditor.Tests
             }
 
             Assert.Equal(8, db.GetAvailablePid());
-            Assert.Equal(3, db.GetFirstAvailablePidAfter2(1));
-            Assert.Equal(3, db.GetFirstAvailablePidAfter2(3));
-            Assert.Equal(8, db.GetFirstAvailablePidAfter2(4));
-            Assert.Equal(9, db.GetFirstAvailablePidAfter2(9));
+            Assert.Equal(3, db.GetFirstAvailablePidFrom(1));
+            Assert.Equal(3, db.GetFirstAvailablePidFrom(3));
+            Assert.Equal(8, db.GetFirstAvailablePidFrom(4));
+            Assert.Equal(9, db.GetFirstAvailablePidFrom(9));
 
             var table = new VirtualMappingTable { VirtualStartAddress = 3 };
             table.AddParameter(db.Parameters[0]);
