@@ -93,7 +93,7 @@ namespace DatabaseEditor
 
         private void CanConnect(object sender, CanExecuteRoutedEventArgs e)
         {
-            e.CanExecute = m_connectionInput != null && m_connectionInput.IsValidAddress(); ;
+            e.CanExecute = m_connectionInput != null && m_connectionInput.IsValidAddress();
         }
         /// <summary>
         /// Disables the window while the device is queried and shows a progress window. The finally
@@ -185,7 +185,7 @@ namespace DatabaseEditor
 
         private void CanOpen(object sender, CanExecuteRoutedEventArgs e)
         {
-            e.CanExecute = m_releases.SelectedIndex != -1; ;
+            e.CanExecute = m_releases.SelectedIndex != -1;
         }
         /// <summary>
         /// Downloads the selected database into temp files, optionally applies the change file, and
@@ -327,7 +327,7 @@ namespace DatabaseEditor
             try {
                 await Task.Run(() =>
                 {
-                    var service = MaintenanceServiceResolver.Connect(info.Host, (ushort)info.HostPort);
+                    var service = MaintenanceServiceResolver.Connect(info.Host, info.HostPort);
                     if (service.Features.HasFlag(MaintenanceAccessFeature.DownloadDatabaseByDataDir))
                     {
                         service.UploadDatabaseChangesXml(info.MainDbPath, info.RemoteDbChangesPath, new FileInfo(tmpFile));

@@ -614,8 +614,7 @@ namespace DatabaseEditor
                 return;
             }
 
-            DataGridCellInfo currentCell;
-            currentCell = m_grid.CurrentCell;
+            DataGridCellInfo currentCell = m_grid.CurrentCell;
             if (!currentCell.IsValid ||
                 currentCell.Column == null ||
                 currentCell.Column.Header == null)
@@ -623,7 +622,6 @@ namespace DatabaseEditor
                 return;
             }
 
-            currentCell = m_grid.CurrentCell;
             string col_name = currentCell.Column.Header.ToString();
             if(col_name == "Min" || col_name == "Max" || col_name == "DefaultValue")
             {
@@ -643,7 +641,7 @@ namespace DatabaseEditor
         {
             BitEditWindow win = new BitEditWindow(param.Name);
             // The last argument passes a 64-bit all-ones mask as the bit limit.
-            win.SetValue(input, param.Comment, param.GetBitSize(), 0xFFFFFFFFFFFFFFFF);
+            win.SetValue(input, param.Comment, param.GetBitSize(), ulong.MaxValue);
             if(win.ShowDialog() == true)
             {
                 // Formatted with the en-US culture set in the constructor, so the value string is
@@ -973,8 +971,8 @@ namespace DatabaseEditor
             // disables deletion.
             foreach(object obj in m_grid.SelectedItems)
             {
-                Parameter parameters = obj as Parameter;
-                if(parameters == null || parameters.IsCustom == false)
+                Parameter param = obj as Parameter;
+                if(param == null || param.IsCustom == false)
                 {
                     return;
                 }
@@ -1030,7 +1028,7 @@ namespace DatabaseEditor
                 return;
             }
 
-            System.IO.File.WriteAllText(saveFileDlg.FileName, text.TrimEnd('\0'));
+            File.WriteAllText(saveFileDlg.FileName, text.TrimEnd('\0'));
         }
 
         private void CanResetToDefault(object sender, CanExecuteRoutedEventArgs e)
@@ -1323,9 +1321,7 @@ namespace DatabaseEditor
 
             System.Windows.Controls.PrintDialog printDialog = new System.Windows.Controls.PrintDialog();
 
-            Nullable<Boolean> result = printDialog.ShowDialog();
-
-            if (result == true)
+            if (printDialog.ShowDialog() == true)
             {
                 printDialog.PrintDocument(((IDocumentPaginatorSource)flow_document).DocumentPaginator, "Parameter Manual");
             }

@@ -271,8 +271,7 @@ namespace DatabaseEditor
                 return;
             }
 
-            var data = e.Row.DataContext;
-            Parameter p = data as Parameter;
+            Parameter p = e.Row.DataContext as Parameter;
             if (p == null)
             {
                 return;
