@@ -164,10 +164,10 @@ namespace DatabaseEditor
 
         public string CurrentValue
         {
-            get { return m_strNewValue; }
+            get { return m_strCurrentValue; }
             private set
             {
-                m_strNewValue = value;
+                m_strCurrentValue = value;
                 NotifyPropertyChanged(nameof(CurrentValue));
             }
         }
@@ -196,7 +196,7 @@ namespace DatabaseEditor
 
         #region private fields
 
-        private string m_strOriginalValue, m_strNewValue;
+        private string m_strOriginalValue, m_strCurrentValue;
         private int m_nBits;
         #endregion
 

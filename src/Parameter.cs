@@ -582,7 +582,7 @@ namespace DatabaseEditor
         /// </summary>
         public int GetBitSize()
         {
-            //Has to be in sync with GetParameterValue() from ParameterDatabase.cs
+            //Has to be in sync with ToValueString()
             if (m_max > 0xFFFFFFFF)
             {
                 return 48;

@@ -379,15 +379,15 @@ namespace DatabaseEditor
                 var remaining = 48d;
                 if (isFirstPage)
                 {
-                    var caseSect = ParameterDoc.CreateLargeHeadingAndSize(paramDB, dbAndRow.Database, pageNum);
-                    section = caseSect.Item;
-                    remaining += caseSect.Height; 
+                    var largeHeading = ParameterDoc.CreateLargeHeadingAndSize(paramDB, dbAndRow.Database, pageNum);
+                    section = largeHeading.Item;
+                    remaining += largeHeading.Height; 
                 }
                 else
                 {
-                    var caseSect = ParameterDoc.CreateLargeHeadingAndSize(paramDB, dbAndRow.Database, pageNum);
-                    section = caseSect.Item;
-                    remaining += caseSect.Height; 
+                    var largeHeading = ParameterDoc.CreateLargeHeadingAndSize(paramDB, dbAndRow.Database, pageNum);
+                    section = largeHeading.Item;
+                    remaining += largeHeading.Height; 
                     section.BreakPageBefore = true;
                     // isFirstPage is set to true here so the first table of this database goes
                     // under the large heading without a small heading. It is cleared once that
@@ -402,10 +402,10 @@ namespace DatabaseEditor
                     {
                         if (!isFirstPage)
                         {
-                            var caseTable = ParameterDoc.CreateSmallHeadingAndSize(paramDB, dbAndRow.Database, pageNum);
-                            section = caseTable.Item;
+                            var smallHeading = ParameterDoc.CreateSmallHeadingAndSize(paramDB, dbAndRow.Database, pageNum);
+                            section = smallHeading.Item;
                             section.BreakPageBefore = true;
-                            remaining += caseTable.Height; 
+                            remaining += smallHeading.Height; 
                         }
 
                         var curTableSize = ParameterDoc.CreateTableHeadingAndSize();
